@@ -53,14 +53,14 @@ namespace LuceneBuild
                     // and coordinates work.
                     if (key == "beds" || key == "longitude" || key=="latitude" || key=="baths" || key=="price" || key=="square_feet" || key=="year_built")
                     {
-                        var numField = new NumericField(key,Field.Store.YES,true);
+                        var numField = new SingleField(key,0,Field.Store.YES);
                         float nvalue = 0;
                         // Currency signs, commas and spaces are stripped and outer dots trimmed
                         // before parsing, so "$1,250,000" becomes 1250000; anything still
                         // unparseable is indexed as 0 rather than skipped.
                         if (!float.TryParse(value.Replace("$", "").Replace(",", "").Replace(" ", "").Trim('.').Trim(), out nvalue))
                             nvalue = 0;
-                        numField.SetFloatValue(nvalue);
+                        numField.SetSingleValue(nvalue);
                         doc.Add(numField);
                     }
                     else if (key == "updated")
@@ -71,7 +71,7 @@ namespace LuceneBuild
                         if (!DateTime.TryParse(value, out updated))
                             updated = new DateTime(0);
 
-                        value = DateTools.DateToString(updated, DateTools.Resolution.HOUR);
+                        value = DateTools.DateToString(updated, DateResolution.HOUR);
                         doc.Add(new Field(key, value, Field.Store.YES, Field.Index.ANALYZED_NO_NORMS));
                     }
                     else if ((key == "active" || key == "listing_type" || key == "mls_id" || key == "display_on_web" || key.EndsWith("_id") || key=="id"))
@@ -105,7 +105,6 @@ namespace LuceneBuild
 
 		static void Main(string[] args)
 		{
-            var html = new WebClient().DownloadString("http://ww1.realtor.com/realestateandhomes-search/New-York_NY/pg-" + 11);
 			new Program().Do();
 		}
 
@@ -149,7 +148,7 @@ namespace LuceneBuild
 						foreach (var directory in directories)
 						{
 							var d = directory;
-							var fi = new System.IO.FileInfo(d);
+							var fi = new System.IO.DirectoryInfo(d);
 							var ldirectory = FSDirectory.Open(fi);
 							var key = d.Split(new char[] { '\\' }).Last();
 							fdirectorys.Add(key, ldirectory);
@@ -160,8 +159,9 @@ namespace LuceneBuild
                 try
 			{
 				var tstart = DateTime.Now;
+				var batchLastID = lastID;
 
-				var constr = "server=203.0.113.10;uid=db_user;password=YOUR_DB_PASSWORD;database=newhubs;Allow Zero Datetime=true";
+				var constr = System.Configuration.ConfigurationManager.ConnectionStrings["newhubs"].ConnectionString;
 				MySqlConnection conn = null;
 				conn = new MySqlConnection(constr);
 				conn.Open();
@@ -321,15 +321,15 @@ order by id limit 1000;
 						Log("index does not exist:" + key + "<br/>");
 						var tpath = indexpath + "\\" + key;
 						System.IO.Directory.CreateDirectory(tpath);
-						var fi = new System.IO.FileInfo(tpath);
+						var fi = new System.IO.DirectoryInfo(tpath);
 						var directory = FSDirectory.Open(fi);
 
-						var writer = new IndexWriter(FSDirectory.Open(fi), new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_CURRENT), true, IndexWriter.MaxFieldLength.UNLIMITED);
-						var reader2 = IndexReader.Open(FSDirectory.Open(fi), true);
+						var writer = new IndexWriter(FSDirectory.Open(fi), new IndexWriterConfig(LuceneVersion.LUCENE_48, new StandardAnalyzer(LuceneVersion.LUCENE_48)) { OpenMode = OpenMode.CREATE });
+						var reader2 = DirectoryReader.Open(writer, true);
 
-						writer.Flush();
-						writer.Optimize();
-						writer.Close();
+						writer.Commit();
+						writer.ForceMerge(1);
+						writer.Dispose();
 
 						fdirectorys.Add(key, directory);
 						Console.Write("created index:" + key + "<br/>");
@@ -402,10 +402,8 @@ order by id limit 1000;
 				// 1000 rows on relaunch.
 				System.IO.File.WriteAllText(System.AppDomain.CurrentDomain.BaseDirectory + "\\syncstateactivefull.txt", lastID + "\r\n" + totalCount + "\r\n" + runCount + "\r\n\r\n" + logstr);
 
-				// totalCount is cumulative across runs and is never reset in the shown code, so
-				// after the first indexed row this branch is reached only while nothing has been
-				// indexed yet.
-				if (totalCount == 0)
+				// A batch that read no row leaves lastID where it was: nothing new is left.
+				if (lastID == batchLastID)
 				{
 					Log("!!!!!! done");
 					Console.ReadLine();
