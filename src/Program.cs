@@ -150,7 +150,7 @@ namespace LuceneBuild
 							var d = directory;
 							var fi = new System.IO.DirectoryInfo(d);
 							var ldirectory = FSDirectory.Open(fi);
-							var key = d.Split(new char[] { '\\' }).Last();
+							var key = d.Split(new char[] { '\\', '/' }).Last();
 							fdirectorys.Add(key, ldirectory);
 						}
 				}

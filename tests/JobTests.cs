@@ -53,7 +53,7 @@ namespace LuceneBuild.Tests
         // Runs the exe with no input until it and every process it relaunched have ended.
         string Run(Action<string> onLine = null)
         {
-            var start = new ProcessStartInfo("mono", "LuceneBuild.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo("mono", Path.Combine(dir, "LuceneBuild.exe")) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             var output = new StringBuilder();
             try
@@ -106,6 +106,38 @@ namespace LuceneBuild.Tests
             Assert.Equal(Enumerable.Range(1, 1200).Where(id => id % 2 == 1 && id != 5), Ids("NY"));
             Assert.Equal(Enumerable.Range(1, 600).Select(n => n * 2), Ids("CA"));
             Assert.Equal("1200", State()[0]);
+        }
+
+        [Fact]
+        public void A_second_run_adds_only_newer_listings_to_the_indexes_that_are_there()
+        {
+            AddListings(1, 2);
+            Run();
+            AddListings(3, 4);
+
+            Run();
+
+            Assert.Equal(new[] { 1, 3 }, Ids("NY"));
+            Assert.Equal(new[] { 2, 4 }, Ids("CA"));
+            Assert.Equal(new[] { "4", "4", "1" }, State().Take(3));
+        }
+
+        [Fact]
+        public void After_a_failed_batch_it_relaunches_itself_and_resumes()
+        {
+            var original = File.ReadAllText(config);
+            File.WriteAllText(config, original.Replace("server=127.0.0.1;", "server=127.0.0.1;port=1;"));
+            AddListings(1, 3);
+
+            var output = Run(line =>
+            {
+                if (line.EndsWith("===>restating"))
+                    File.WriteAllText(config, original);
+            });
+
+            Assert.Contains("===>restating", output);
+            Assert.Equal(new[] { 1, 3 }, Ids("NY"));
+            Assert.Equal("3", State()[0]);
         }
     }
 }
