@@ -324,12 +324,13 @@ order by id limit 1000;
 						var fi = new System.IO.DirectoryInfo(tpath);
 						var directory = FSDirectory.Open(fi);
 
-						var writer = new IndexWriter(FSDirectory.Open(fi), new IndexWriterConfig(LuceneVersion.LUCENE_48, new StandardAnalyzer(LuceneVersion.LUCENE_48)) { OpenMode = OpenMode.CREATE });
+						var writer = new IndexWriter(directory, new IndexWriterConfig(LuceneVersion.LUCENE_48, new StandardAnalyzer(LuceneVersion.LUCENE_48)) { OpenMode = OpenMode.CREATE });
 						var reader2 = DirectoryReader.Open(writer, true);
 
 						writer.Commit();
 						writer.ForceMerge(1);
 						writer.Dispose();
+						reader2.Dispose();
 
 						fdirectorys.Add(key, directory);
 						Console.Write("created index:" + key + "<br/>");
@@ -365,7 +366,7 @@ order by id limit 1000;
 						}
 						catch (Exception exe)
 						{
-							Log("err: " + exe.Message + "\r\n" + exe.StackTrace);
+							Console.Write("err: " + exe.Message + "\r\n" + exe.StackTrace);
 							System.Threading.Thread.Sleep(5000);
 						}
 				}
