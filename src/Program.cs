@@ -12,8 +12,6 @@ using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Util;
 using MySql.Data.MySqlClient;
 using SimpleLucene.Impl;
-using Lucene.Net.Search;
-using System.Net;
 
 namespace LuceneBuild
 {
