@@ -145,10 +145,9 @@ namespace LuceneBuild
 						var directories = System.IO.Directory.GetDirectories(indexpath);
 						foreach (var directory in directories)
 						{
-							var d = directory;
-							var fi = new System.IO.DirectoryInfo(d);
+							var fi = new System.IO.DirectoryInfo(directory);
 							var ldirectory = FSDirectory.Open(fi);
-							var key = d.Split(new char[] { '\\', '/' }).Last();
+							var key = directory.Split(new char[] { '\\', '/' }).Last();
 							fdirectorys.Add(key, ldirectory);
 						}
 				}
@@ -160,8 +159,7 @@ namespace LuceneBuild
 				var batchLastID = lastID;
 
 				var constr = System.Configuration.ConfigurationManager.ConnectionStrings["newhubs"].ConnectionString;
-				MySqlConnection conn = null;
-				conn = new MySqlConnection(constr);
+				var conn = new MySqlConnection(constr);
 				conn.Open();
 
                 var sql = @"
@@ -238,11 +236,10 @@ order by id limit 1000;
 				sqlCommand.Parameters.AddWithValue("@lastID", lastID);
 
 				var reader = sqlCommand.ExecuteReader();
-				var logOnProcTime = false;
                 var logstr = "sql ms:" + DateTime.Now.Subtract(tstart).TotalMilliseconds + "\r\n";
 				// A batch whose query took over 10 seconds sets this flag, and after saving state
 				// the process relaunches itself instead of looping.
-				logOnProcTime = DateTime.Now.Subtract(tstart).TotalMilliseconds > 10000;
+				var logOnProcTime = DateTime.Now.Subtract(tstart).TotalMilliseconds > 10000;
 
 				var start = DateTime.Now;
 				Action<IIndexTask> queueAction = t =>
@@ -309,8 +306,6 @@ order by id limit 1000;
 	                var key = sstate + "_" + sactive;
 	                Log("key:"+key + "<br/>");
 
-					// otherKey is computed but never read.
-					var otherKey = key.Contains("inactive") ? key.Replace("inactive", "active") : key.Replace("active", "inactive");
 					// A state/activity key seen for the first time gets a new empty index created
 					// on disk, so the DirectoryIndexWriter below can open it without recreating
 					// it.
