@@ -341,9 +341,9 @@ order by id limit 1000;
 				}
 				logstr += "proc loop ms:" + DateTime.Now.Subtract(start).TotalMilliseconds + "\r\n";
 				start = DateTime.Now;
-				foreach (KeyValuePair<string, List<Dictionary<string, string>>> directoriydic in listDic)
+				foreach (KeyValuePair<string, List<Dictionary<string, string>>> indexGroup in listDic)
 				{
-					var indexWriter = new DirectoryIndexWriter(new System.IO.DirectoryInfo(directoriydic.Key), false);
+					var indexWriter = new DirectoryIndexWriter(new System.IO.DirectoryInfo(indexGroup.Key), false);
 
 					bool isDone = false;
 					// Indexing a group is retried every 5 seconds until it succeeds, so a
@@ -353,7 +353,7 @@ order by id limit 1000;
 						{
 							using (var indexService = new IndexService(indexWriter))
 							{
-								indexService.IndexEntities(directoriydic.Value, new IndexDefinition());
+								indexService.IndexEntities(indexGroup.Value, new IndexDefinition());
 							}
 							isDone = true;
 						}
